@@ -32,7 +32,7 @@ namespace PrileVex.Finance.Server.Common
                 lockinfo = new LockInfo(lockid, aLock.UserID, aLock.Module);
                 activeLocks.Add(lockid, lockinfo);
             }
-            if (aLock.LockLevel == LockLevelEnum.Exclude) //排他锁
+            if (aLock.LockLevel == LockLevelEnum.SingleUser) //排他锁
             {
                 if (!lockinfo.SetSingleUserFlag(aLock.UserID, out engrossUserID))
                 {

@@ -343,7 +343,7 @@ namespace PrileVex.Finance.Server.Common
                     logInfo.FWorkStationName = sComputerName;
                     int iOperResult = 0;
                     string sOperMessage = "";
-                    LogHandle.AddLog(logInfo, ref sOperMessage, ref iOperResult);
+                    LogHandle.AddLog(logInfo, out sOperMessage, out iOperResult);
 
                     if (iIndex >= 0)
                     {
