@@ -242,6 +242,42 @@ namespace PrileVex.Finance.Server.Common
             }
         }
 
+        /// <summary>
+        /// 其他用户中谁持有该锁而使其无法加上：独占用户(没有时为-1)；
+        /// 要加的是独占锁时还有共享用户(没有时为null)
+        /// </summary>
+        public void GetLockHolders(LockBase aLock, out int singleUserID, out int[] shareUserIDs)
+        {
+            string lockid = aLock.ToString();
+            LockInfo lockinfo = null;
+            singleUserID = -1;
+            shareUserIDs = null;
+            lock (activeLocks)
+            {
+                lock (userLocks)
+                {
+                    if (!activeLocks.TryGetValue(lockid, out lockinfo))
+                        return;
+                    if (lockinfo.SingleUserFlag)
+                    {
+                        if (lockinfo.UserID != aLock.UserID)
+                            singleUserID = lockinfo.UserID;
+                        return;
+                    }
+                    if (aLock.LockLevel != LockLevelEnum.SingleUser)
+                        return;
+                    List<int> users = new List<int>();
+                    foreach (KeyValuePair<int, List<string>> locks in userLocks)
+                    {
+                        if (locks.Key != aLock.UserID && locks.Value.Contains(lockid))
+                            users.Add(locks.Key);
+                    }
+                    if (users.Count > 0)
+                        shareUserIDs = users.ToArray();
+                }
+            }
+        }
+
         private class LockInfo
         {
             public readonly string ID;
