@@ -75,7 +75,7 @@ INSERT INTO T_PayPermission VALUES ('AC1', 1, 'ACCT', NULL, NULL, NULL), ('AC1',
     }
 
     /// <summary>
-    /// The back end: its classes served in this process on a free port (for SpringConnector), or the
+    /// The back end: its classes served in this process (for SpringConnector), or the
     /// back end program and the web service stand-in started as the README says (for WSConnector).
     /// </summary>
     internal static class Backend
@@ -88,15 +88,9 @@ INSERT INTO T_PayPermission VALUES ('AC1', 1, 'ACCT', NULL, NULL, NULL), ('AC1',
         {
             if (inProcess == null)
             {
-                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
+                // served on the port the test settings name for SpringConnector
+                int port = new Uri(ConfigurationManager.AppSettings[SpringSetting]).Port;
                 inProcess = PrileVex.Finance.Server.Program.Serve(port, "TSeverCommnInfoCtrl", "ISpringConnector");
-                Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                config.AppSettings.Settings[SpringSetting].Value = "tcp://localhost:" + port + "/ISpringConnector";
-                config.Save();
-                ConfigurationManager.RefreshSection("appSettings");
             }
             return inProcess;
         }
