@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Data;
+using System.Reflection;
 using PrileVex.Finance.Common;
 using PrileVex.Finance.Interface.Statement;
 using PrileVex.Finance.Server.Common;
@@ -140,6 +142,35 @@ namespace PrileVex.Finance.Tests
                 Assert.Equal(2, iErrCode);
             }
             Assert.Equal("用户锁定", TestDb.Scalar("SELECT FOperFunc FROM T_SystemLog"));
+        }
+    }
+
+    public class WSConnectorTests : RemoteConnectorJobs
+    {
+        private const string Url = "http://localhost:8086/WSBroker54/";
+
+        protected override IConnector Connect(string sessionID)
+        {
+            SetLicence(Backend.Started());
+            // Under Mono the first web service proxy lets System.Web replace this process's configuration
+            // system; the other tests still read this process's own settings.
+            FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object saved = system.GetValue(null);
+            WSConnector connector = new WSConnector(Url, sessionID);
+            system.SetValue(null, saved);
+            return connector;
+        }
+
+        [Fact]
+        public void KeyHandedBackAndKeptAlive()
+        {
+            string key = c.AuthKey;
+            Assert.Equal(admin.AuthKey, key);
+            Assert.Equal(36, key.Length);
+            ConnectionService service = new ConnectionService { Url = Url + "ConnectionService.asmx" };
+            Assert.True(service.KeepConnection(ref key));
+            c.Logout();
+            Assert.False(service.KeepConnection(ref key));
         }
     }
 }

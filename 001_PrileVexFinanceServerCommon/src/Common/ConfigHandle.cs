@@ -15,8 +15,12 @@ namespace PrileVex.Finance.Common
         {
             get
             {
+                // Read from the application's configuration file itself: under Mono, making the first web
+                // service proxy lets System.Web replace ConfigurationManager's own settings.
+                KeyValueConfigurationElement setting = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None)
+                    .AppSettings.Settings["MaxServicePointIdleTime"];
                 int value;
-                int.TryParse(ConfigurationManager.AppSettings["MaxServicePointIdleTime"], out value);
+                int.TryParse(setting == null ? null : setting.Value, out value);
                 return value;
             }
         }
