@@ -110,18 +110,8 @@ namespace PrileVex.Finance.Server
 
         public static bool SetUserValue(int iUserID, string sField, string sValue, out string sError)
         {
-            sError = "";
-            try
-            {
-                DBHelper.Execute("INSERT INTO T_UserValue (FUserID, FField, FValue) VALUES (@p0, @p1, @p2)" +
-                    " ON CONFLICT (FUserID, FField) DO UPDATE SET FValue = excluded.FValue", iUserID, sField, sValue);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                sError = ex.Message;
-                return false;
-            }
+            return DBHelper.TryExecute(out sError, "INSERT INTO T_UserValue (FUserID, FField, FValue) VALUES (@p0, @p1, @p2)" +
+                " ON CONFLICT (FUserID, FField) DO UPDATE SET FValue = excluded.FValue", iUserID, sField, sValue);
         }
 
         public static string GetUserValue(int iUserID, string sField, out string sError)
@@ -223,18 +213,8 @@ namespace PrileVex.Finance.Server
 
         public static bool SetStatementSysParam(string sRegDeptID, string sParamName, string sValue, out string sError)
         {
-            sError = "";
-            try
-            {
-                DBHelper.Execute("INSERT INTO T_StatementSysParam (FRegDeptID, FParamName, FValue) VALUES (@p0, @p1, @p2)" +
-                    " ON CONFLICT (FRegDeptID, FParamName) DO UPDATE SET FValue = excluded.FValue", sRegDeptID, sParamName, sValue);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                sError = ex.Message;
-                return false;
-            }
+            return DBHelper.TryExecute(out sError, "INSERT INTO T_StatementSysParam (FRegDeptID, FParamName, FValue) VALUES (@p0, @p1, @p2)" +
+                " ON CONFLICT (FRegDeptID, FParamName) DO UPDATE SET FValue = excluded.FValue", sRegDeptID, sParamName, sValue);
         }
 
         public static bool GetStatementTypeData(out DataSet StatementTypeData, out string sErroMsg)

@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using System.Data;
 using Npgsql;
@@ -47,6 +48,24 @@ namespace PrileVex.Finance.Server
             using (cmd.Connection)
             {
                 return cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// 执行SQL，失败时返回false并给出原因
+        /// </summary>
+        public static bool TryExecute(out string sError, string sql, params object[] values)
+        {
+            sError = "";
+            try
+            {
+                Execute(sql, values);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                sError = ex.Message;
+                return false;
             }
         }
 
