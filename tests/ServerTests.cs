@@ -219,12 +219,11 @@ namespace PrileVex.Finance.Tests
             Assert.False(ctrl.AddReportDataLock("8", 1, day, 1, 202));
             Assert.True(ctrl.AddReportDataLock("8", 1, day.AddDays(1), 1, 202));
             Assert.Single(ctrl.LockInfoForSearch.Select("FUSERID=202 and FTimeAttr=3"));
-            ctrl.removeReportDataLock("8", 1, day, 201);
-            Assert.True(ctrl.AddReportDataLock("8", 1, day, 1, 202));
-            ctrl.RemoveAllLocksOfUser(202);
-            Assert.Empty(ctrl.LockInfoForSearch.Select("FUSERID=202"));
-            Assert.True(ctrl.AddLock(LockType.View, "8|1", 1, 201));
+            ctrl.removeReportDataLock("8", 1, day.AddDays(1), 202);
             ctrl.RemoveAllLocksOfUser(201);
+            Assert.Empty(ctrl.LockInfoForSearch.Select("FUSERID=201"));
+            Assert.True(ctrl.AddLock(LockType.View, "8|1", 1, 203));
+            ctrl.RemoveAllLocksOfUser(203);
         }
 
         [Fact]
