@@ -93,11 +93,17 @@ namespace PrileVex.Finance.Server
         {
             DataSet ds;
             string sError;
-            if (!AuthTest.GetRegCompanyData("FDepartID = " + orgID, out ds, out sError) || ds.Tables[0].Rows.Count == 0)
+            if (AuthTest.GetRegCompanyData("", out ds, out sError))
             {
-                return "";
+                foreach (DataRow dr in ds.Tables[0].Rows)
+                {
+                    if (Convert.ToInt32(dr["FDepartID"]) == orgID)
+                    {
+                        return dr["FDWDM"].ToString();
+                    }
+                }
             }
-            return ds.Tables[0].Rows[0]["FDWDM"].ToString();
+            return "";
         }
 
         public DataSet GetMenus(ref string sessionID, string appName, int ModuleTaskID)
@@ -237,20 +243,20 @@ namespace PrileVex.Finance.Server
         /// </summary>
         public bool GetRegCompanyDataForERP(ref string sessionID, bool bForERP, string sFilter, out DataSet dsRegDepment, out string sError)
         {
-            if (!AuthTest.GetRegCompanyData(sFilter, out dsRegDepment, out sError) || bForERP)
+            bool bResult = AuthTest.GetRegCompanyData(sFilter, out dsRegDepment, out sError);
+            if (bResult && !bForERP)
             {
-                return sError == "";
-            }
-            List<string> licensed = new List<string>(_ctrl.GetHasLienceRegCompanyID().Split(','));
-            foreach (DataRow dr in dsRegDepment.Tables[0].Select())
-            {
-                if (!licensed.Contains(dr["FDepartID"].ToString()))
+                List<string> licensed = new List<string>(_ctrl.GetHasLienceRegCompanyID().Split(','));
+                foreach (DataRow dr in dsRegDepment.Tables[0].Select())
                 {
-                    dr.Delete();
+                    if (!licensed.Contains(dr["FDepartID"].ToString()))
+                    {
+                        dr.Delete();
+                    }
                 }
+                dsRegDepment.AcceptChanges();
             }
-            dsRegDepment.AcceptChanges();
-            return true;
+            return bResult;
         }
 
         public bool CheckUserLoginCount(ref string sessionID, int iRegCompanyID, out bool bHaveYSModule)

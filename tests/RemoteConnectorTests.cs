@@ -131,6 +131,13 @@ namespace PrileVex.Finance.Tests
         }
 
         [Fact]
+        public void InitYGContextGivesTheCompanyCode()
+        {
+            Assert.Equal("B02", ((SpringConnector)c).InitYGContext(1, 2));
+            Assert.Equal("", ((SpringConnector)c).InitYGContext(1, 9));
+        }
+
+        [Fact]
         public void FailedLoginsAreCountedUntilLocked()
         {
             IConnector other = Connect("");
