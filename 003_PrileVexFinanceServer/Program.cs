@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -30,9 +31,22 @@ namespace PrileVex.Finance.Server
         {
             ChannelServices.RegisterChannel(new TcpChannel(port), false);
             TSeverCommnInfoCtrl ctrl = new TSeverCommnInfoCtrl();
+            ctrl.OnUserListUpdated += new UserListUpdated(PrintUserList);
             RemotingServices.Marshal(ctrl, sCommonInfoName);
             RemotingServices.Marshal(new SpringConnectorService(ctrl), sSpringName);
             return ctrl;
+        }
+
+        /// <summary>
+        /// 在控制台显示在线用户列表：每个用户一行，无人在线时另说明
+        /// </summary>
+        private static void PrintUserList(DataSet dsUser)
+        {
+            Console.WriteLine("Online users: {0}", dsUser.Tables[0].Rows.Count == 0 ? "none" : dsUser.Tables[0].Rows.Count.ToString());
+            foreach (DataRow dr in dsUser.Tables[0].Rows)
+            {
+                Console.WriteLine("  {0} {1} {2} {3} {4} {5}", dr["FUSERID"], dr["FUSERNAME"], dr["FMODULE"], dr["FIPADDRESS"], dr["FLOGINTIME"], dr["FLOGINCOMPANY"]);
+            }
         }
     }
 }
