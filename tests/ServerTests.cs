@@ -73,6 +73,14 @@ namespace PrileVex.Finance.Tests
             string third = AddUser(User(202));
             ctrl.removeUser(202, "集团报表");
             Assert.False(ctrl.ExistUser(third));
+
+            // leaving the last module ends the session and frees its locks
+            string fourth = AddUser(User(202));
+            Assert.True(ctrl.AddLock(LockType.Form, "6", 1, 202));
+            OnlineUserManager.GetInstance().ExitBusinessModule(fourth, SubSysModule.Finance);
+            Assert.False(ctrl.ExistUser(fourth));
+            Assert.True(ctrl.AddLock(LockType.Form, "6", 1, 201));
+            ctrl.RemoveLock(LockType.Form, "6", 201);
         }
 
         [Fact]

@@ -15,9 +15,12 @@ namespace PrileVex.Finance.Server.Common
 
         public static LockManager GetInstance()
         {
-            if (_instance == null)
+            lock (typeof(LockManager))
             {
-                _instance = new LockManager();
+                if (_instance == null)
+                {
+                    _instance = new LockManager();
+                }
             }
             return _instance;
         }

@@ -89,13 +89,15 @@ namespace PrileVex.Finance.Server.Common
         }
 
         /// <summary>
-        /// Lazy creation without a lock; two threads calling this first at the same moment can each
-        /// build an instance and start a timer.
+        /// Lazy creation under a lock, so only one instance and one timer are ever made.
         /// </summary>
         public static OnlineUserManager GetInstance()
         {
-            if (_Instance == null)
-                _Instance = new OnlineUserManager();
+            lock (typeof(OnlineUserManager))
+            {
+                if (_Instance == null)
+                    _Instance = new OnlineUserManager();
+            }
             return _Instance;
         }
         #endregion
@@ -104,7 +106,10 @@ namespace PrileVex.Finance.Server.Common
 
         public bool ExistsUser(int userID)
         {
-            return _UserIDList.ContainsValue(userID);
+            lock (_UserList)
+            {
+                return _UserIDList.ContainsValue(userID);
+            }
         }
 
         /// <summary>
@@ -112,14 +117,17 @@ namespace PrileVex.Finance.Server.Common
         /// </summary>
         public bool ExistsUser(string sessionID)
         {
-            if (_UserList.ContainsKey(sessionID))
+            lock (_UserList)
             {
-                _UserList[sessionID].UpdateTime();
-                return true;
-            }
-            else
-            {
-                return false;
+                if (_UserList.ContainsKey(sessionID))
+                {
+                    _UserList[sessionID].UpdateTime();
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
             }
         }
 
@@ -127,10 +135,13 @@ namespace PrileVex.Finance.Server.Common
         {
             OnlineUserInfo value = null;
 
-            if (_UserList.TryGetValue(sessionID, out value))
+            lock (_UserList)
             {
-                loginInfo = value.LoginInfo;
-                return true;
+                if (_UserList.TryGetValue(sessionID, out value))
+                {
+                    loginInfo = value.LoginInfo;
+                    return true;
+                }
             }
             loginInfo = null;
             return false;
@@ -227,8 +238,7 @@ namespace PrileVex.Finance.Server.Common
                     {
                         UserLoginInfo value = null;
 
-                        // TryGetUserLoginInfo takes no lock, so calling it here inside the lock
-                        // does not re-enter it.
+                        // TryGetUserLoginInfo takes the same lock, which this thread already holds.
                         if (TryGetUserLoginInfo(key, out value)
                             && value.AppName == sModuleName)
                         {
@@ -258,10 +268,13 @@ namespace PrileVex.Finance.Server.Common
         {
             OnlineUserInfo value = null;
 
-            if (_UserList.TryGetValue(sessionID, out value))
+            lock (_UserList)
             {
-                _UserList[sessionID].EnterModule(module);
-                return true;
+                if (_UserList.TryGetValue(sessionID, out value))
+                {
+                    value.EnterModule(module);
+                    return true;
+                }
             }
             return false;
         }
@@ -270,16 +283,19 @@ namespace PrileVex.Finance.Server.Common
         {
             OnlineUserInfo value = null;
 
-            if (_UserList.TryGetValue(sessionID, out value))
+            lock (_UserList)
             {
-                return value.GetModules();
+                if (_UserList.TryGetValue(sessionID, out value))
+                {
+                    return value.GetModules();
+                }
             }
             return new SubSysModule[0];
         }
 
         /// <summary>
-        /// When the last module is left the session is dropped outright, without freeing locks or
-        /// the licence count.
+        /// When the last module is left the session is dropped and the user's record locks are
+        /// freed; the licence count is not lowered.
         /// </summary>
         public void ExitBusinessModule(string sessionID, SubSysModule module)
         {
@@ -293,6 +309,8 @@ namespace PrileVex.Finance.Server.Common
                     value.ExitModule(module);
                     if (value.GetModules().Length == 0)
                     {
+                        //删除所有本人,当前session的加锁
+                        LockManager.GetInstance().RemoveLockByUser(_UserIDList[sessionID]);
                         _UserList.Remove(sessionID);
                         _UserIDList.Remove(sessionID);
                     }
@@ -369,9 +387,12 @@ namespace PrileVex.Finance.Server.Common
         {
             OnlineUserInfo value = null;
 
-            if (_UserList.TryGetValue(sessionID, out value))
+            lock (_UserList)
             {
-                value.UpdateTime();
+                if (_UserList.TryGetValue(sessionID, out value))
+                {
+                    value.UpdateTime();
+                }
             }
         }
 
@@ -407,9 +428,8 @@ namespace PrileVex.Finance.Server.Common
 
         public bool TryGetUserSessionID(int userID, out string sessionID)
         {
-            // Locks _UserIDList, not _UserList, so this loop does not exclude writers, which all
-            // lock _UserList.
-            lock (_UserIDList)
+            // Locks _UserList, as every writer does, so no session is removed during the loop.
+            lock (_UserList)
             {
                 foreach (string sesID in _UserIDList.Keys)
                 {
@@ -435,17 +455,20 @@ namespace PrileVex.Finance.Server.Common
             sRegCompanyName = "";
             sModuleName = "";
             UserID = 0;
-            if (_UserList.TryGetValue(sessionID, out value))
+            lock (_UserList)
             {
-                iRegCompanyID = value.LoginRegCompanyID;
-                sRegCompanyName = value.LoginRegCompanyName;
-                sModuleName = value.LoginInfo.AppName;
-                UserID = value.LoginInfo.UserID;
-                return true;
-            }
-            else
-            {
-                return false;
+                if (_UserList.TryGetValue(sessionID, out value))
+                {
+                    iRegCompanyID = value.LoginRegCompanyID;
+                    sRegCompanyName = value.LoginRegCompanyName;
+                    sModuleName = value.LoginInfo.AppName;
+                    UserID = value.LoginInfo.UserID;
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
             }
         }
 
@@ -453,10 +476,13 @@ namespace PrileVex.Finance.Server.Common
         {
             OnlineUserInfo value = null;
 
-            if (_UserList.TryGetValue(sessionID, out value))
+            lock (_UserList)
             {
-                value.LoginRegCompanyID = iRegCompanyID;
-                value.LoginRegCompanyName = sRegCompanyName;               
+                if (_UserList.TryGetValue(sessionID, out value))
+                {
+                    value.LoginRegCompanyID = iRegCompanyID;
+                    value.LoginRegCompanyName = sRegCompanyName;               
+                }
             }
         }
 

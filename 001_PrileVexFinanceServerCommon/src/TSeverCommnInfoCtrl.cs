@@ -146,16 +146,19 @@ namespace PrileVex.Finance.Server.Common
                     string sFilter = String.Format("FUSERID={0} and FMODULE='{1}'", user1.UserID, user1.AppName);
                     if (user1.UserID == user.UserID)
                     {
-                        DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
-
-                        if (drs.Length > 0)
+                        lock (_UserData)
                         {
-                            drs[0]["FMODULE"] = user.AppName;
-                            drs[0]["FIPADDRESS"] = user.ComputerIP;
-                            drs[0]["FLOGINTIME"] = DateTime.Now;
-                            if (OnUserListUpdated != null)
+                            DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
+
+                            if (drs.Length > 0)
                             {
-                                OnUserListUpdated(_UserData.Copy());
+                                drs[0]["FMODULE"] = user.AppName;
+                                drs[0]["FIPADDRESS"] = user.ComputerIP;
+                                drs[0]["FLOGINTIME"] = DateTime.Now;
+                                if (OnUserListUpdated != null)
+                                {
+                                    OnUserListUpdated(_UserData.Copy());
+                                }
                             }
                         }
                     }
@@ -179,24 +182,27 @@ namespace PrileVex.Finance.Server.Common
         /// <param name="user"></param>
         private void AddUserInData(UserLoginInfo user)
         {
-            //如果已登录，先删除原来登录的记录，再插入新记录
-            string sFilter = String.Format("FUSERID={0} and FMODULE='{1}'", user.UserID, user.AppName);
-            DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
-            if (drs.Length > 0)
+            lock (_UserData)
             {
-                _UserData.Tables[0].Rows.Remove(drs[0]);
-            }
-            //加一行新的数据在当前登录用户表中
-            DataRow userRow = _UserData.Tables[0].NewRow();
-            userRow["FUSERID"] = user.UserID;
-            userRow["FUSERNAME"] = user.UserName;
-            userRow["FMODULE"] = user.AppName;
-            userRow["FIPADDRESS"] = user.ComputerIP;
-            userRow["FLOGINTIME"] = DateTime.Now;
-            _UserData.Tables[0].Rows.Add(userRow);
-            if (OnUserListUpdated != null)
-            {
-                OnUserListUpdated(_UserData.Copy());
+                //如果已登录，先删除原来登录的记录，再插入新记录
+                string sFilter = String.Format("FUSERID={0} and FMODULE='{1}'", user.UserID, user.AppName);
+                DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
+                if (drs.Length > 0)
+                {
+                    _UserData.Tables[0].Rows.Remove(drs[0]);
+                }
+                //加一行新的数据在当前登录用户表中
+                DataRow userRow = _UserData.Tables[0].NewRow();
+                userRow["FUSERID"] = user.UserID;
+                userRow["FUSERNAME"] = user.UserName;
+                userRow["FMODULE"] = user.AppName;
+                userRow["FIPADDRESS"] = user.ComputerIP;
+                userRow["FLOGINTIME"] = DateTime.Now;
+                _UserData.Tables[0].Rows.Add(userRow);
+                if (OnUserListUpdated != null)
+                {
+                    OnUserListUpdated(_UserData.Copy());
+                }
             }
         }
 
@@ -206,14 +212,17 @@ namespace PrileVex.Finance.Server.Common
         /// <param name="sFilter"></param>
         private void DeleteUserData(string sFilter)
         {
-            DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
-            for (int i = drs.Length - 1; i >= 0; i--)
+            lock (_UserData)
             {
-                _UserData.Tables[0].Rows.Remove(drs[i]);
-            }
-            if (OnUserListUpdated != null)
-            {
-                OnUserListUpdated(_UserData.Copy());
+                DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
+                for (int i = drs.Length - 1; i >= 0; i--)
+                {
+                    _UserData.Tables[0].Rows.Remove(drs[i]);
+                }
+                if (OnUserListUpdated != null)
+                {
+                    OnUserListUpdated(_UserData.Copy());
+                }
             }
         }
         /// <summary>
@@ -465,14 +474,17 @@ namespace PrileVex.Finance.Server.Common
 
             //修改用户登录列表
             string sFilter = String.Format("FUSERID={0} and FMODULE='{1}'", iLoginUserID, sAppName);
-            DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
-
-            if (drs.Length > 0)
+            lock (_UserData)
             {
-                drs[0]["FLOGINCOMPANY"] = sLastRegKey;
-                if (OnUserListUpdated != null)
+                DataRow[] drs = _UserData.Tables[0].Select(sFilter, "", DataViewRowState.CurrentRows);
+
+                if (drs.Length > 0)
                 {
-                    OnUserListUpdated(_UserData.Copy());
+                    drs[0]["FLOGINCOMPANY"] = sLastRegKey;
+                    if (OnUserListUpdated != null)
+                    {
+                        OnUserListUpdated(_UserData.Copy());
+                    }
                 }
             }
            
@@ -544,33 +556,36 @@ namespace PrileVex.Finance.Server.Common
 
             if (bSuccessed)
             {
-                DataRow dr = m_dtLockInfo.NewRow();
-                dr["FUSERID"] = UserID;
+                lock (m_dtLockInfo)
+                {
+                    DataRow dr = m_dtLockInfo.NewRow();
+                    dr["FUSERID"] = UserID;
 
-                if (DepartID == -11)
-                {
-                    dr["FDEPARTID"] = DBNull.Value;
-                    dr["FREPFORMATID"] = ID;
-                    dr["FDate"] = DBNull.Value;
-                    dr["FTimeAttr"] = 1;
-                }
-                else if (LockState == 2)
-                {
-                    dr["FDEPARTID"] = DepartID;
-                    dr["FREPFORMATID"] = ID;
-                    dr["FDate"] = DBNull.Value;
-                    dr["FTimeAttr"] = 2;
-                }
-                else
-                {
-                    dr["FDEPARTID"] = DepartID;
-                    dr["FREPFORMATID"] = ID;
-                    dr["FDate"] = Date;
-                    dr["FTimeAttr"] = 3;
-                }
+                    if (DepartID == -11)
+                    {
+                        dr["FDEPARTID"] = DBNull.Value;
+                        dr["FREPFORMATID"] = ID;
+                        dr["FDate"] = DBNull.Value;
+                        dr["FTimeAttr"] = 1;
+                    }
+                    else if (LockState == 2)
+                    {
+                        dr["FDEPARTID"] = DepartID;
+                        dr["FREPFORMATID"] = ID;
+                        dr["FDate"] = DBNull.Value;
+                        dr["FTimeAttr"] = 2;
+                    }
+                    else
+                    {
+                        dr["FDEPARTID"] = DepartID;
+                        dr["FREPFORMATID"] = ID;
+                        dr["FDate"] = Date;
+                        dr["FTimeAttr"] = 3;
+                    }
 
-                m_dtLockInfo.Rows.Add(dr);
-                m_dtLockInfo.AcceptChanges();
+                    m_dtLockInfo.Rows.Add(dr);
+                    m_dtLockInfo.AcceptChanges();
+                }
             }
 
             return bSuccessed;
@@ -606,11 +621,14 @@ namespace PrileVex.Finance.Server.Common
             {
                 RemoveLock(LockType.Form, ID, UserID);
 
-                DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}' and FREPFORMATID = '{1}' and FTimeAttr = 1", UserID.ToString(), ID));
-                if (drs.Length == 1)
+                lock (m_dtLockInfo)
                 {
-                    drs[0].Delete();
-                    m_dtLockInfo.AcceptChanges();
+                    DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}' and FREPFORMATID = '{1}' and FTimeAttr = 1", UserID.ToString(), ID));
+                    if (drs.Length == 1)
+                    {
+                        drs[0].Delete();
+                        m_dtLockInfo.AcceptChanges();
+                    }
                 }
             }
             else if (Date.CompareTo(DateTime.MinValue) == 0)
@@ -624,12 +642,15 @@ namespace PrileVex.Finance.Server.Common
                                             LockLevelEnum.SingleUser);
                 _LockManger.UnLocks(Locks);
 
-                DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}' and FREPFORMATID = '{1}' and FTimeAttr = 2 and FDEPARTID = '{2}'",
-                                                                    UserID.ToString(), ID, DepartID.ToString()));
-                if (drs.Length == 1)
+                lock (m_dtLockInfo)
                 {
-                    drs[0].Delete();
-                    m_dtLockInfo.AcceptChanges();
+                    DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}' and FREPFORMATID = '{1}' and FTimeAttr = 2 and FDEPARTID = '{2}'",
+                                                                        UserID.ToString(), ID, DepartID.ToString()));
+                    if (drs.Length == 1)
+                    {
+                        drs[0].Delete();
+                        m_dtLockInfo.AcceptChanges();
+                    }
                 }
             }
             else
@@ -645,12 +666,15 @@ namespace PrileVex.Finance.Server.Common
                                             LockLevelEnum.Share);
                 _LockManger.UnLocks(Locks);
 
-                DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}' and FREPFORMATID = '{1}' and FTimeAttr = 3 and FDEPARTID = '{2}'",
-                                                                    UserID.ToString(), ID, DepartID.ToString()));
-                if (drs.Length == 1)
+                lock (m_dtLockInfo)
                 {
-                    drs[0].Delete();
-                    m_dtLockInfo.AcceptChanges();
+                    DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}' and FREPFORMATID = '{1}' and FTimeAttr = 3 and FDEPARTID = '{2}'",
+                                                                        UserID.ToString(), ID, DepartID.ToString()));
+                    if (drs.Length == 1)
+                    {
+                        drs[0].Delete();
+                        m_dtLockInfo.AcceptChanges();
+                    }
                 }
             }
         }
@@ -684,7 +708,10 @@ namespace PrileVex.Finance.Server.Common
                     break;
             }
             _LockManger.RemoveLockByUserAndModule(UserID, modEnum);
-            RemoveAllLockInLockInfoForUser(UserID);
+            if (modEnum == ModuleEnum.Statement)//报表数据锁都属于集团报表模块
+            {
+                RemoveAllLockInLockInfoForUser(UserID);
+            }
         }
 
         /// <summary>
@@ -693,14 +720,17 @@ namespace PrileVex.Finance.Server.Common
         /// <param name="iUserID"></param>
         private void RemoveAllLockInLockInfoForUser(int iUserID)
         {
-            DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}'", iUserID.ToString()));
-            if (drs.Length > 0)
+            lock (m_dtLockInfo)
             {
-                foreach (DataRow dr in drs)
+                DataRow[] drs = m_dtLockInfo.Select(string.Format("FUSERID = '{0}'", iUserID.ToString()));
+                if (drs.Length > 0)
                 {
-                    dr.Delete();
+                    foreach (DataRow dr in drs)
+                    {
+                        dr.Delete();
+                    }
+                    m_dtLockInfo.AcceptChanges();
                 }
-                m_dtLockInfo.AcceptChanges();
             }
         }
 
