@@ -39,9 +39,12 @@ namespace PrileVex.Finance.Statement.Connector
             m_TimerCheck.Elapsed +=new ElapsedEventHandler(TimerCheck_Elapsed);
 
             m_sSessionID = sSessionID;
-            // The timer starts here even before Login, so keep-alives are sent with the session
-            // key passed in, which may be empty.
-            m_TimerCheck.Start();
+            // The timer starts here only for a session key passed in; otherwise a successful Login
+            // starts it, so no keep-alive is sent with an empty key.
+            if (!string.IsNullOrEmpty(m_sSessionID))
+            {
+                m_TimerCheck.Start();
+            }
         }
 
         public string AuthKey
@@ -271,8 +274,9 @@ namespace PrileVex.Finance.Statement.Connector
         }
 
         /// <summary>
-        /// This logout ignores any error from the service and does not change m_bReady or the
-        /// timer. Use Disconnect to mark the connector not ready.
+        /// This logout ignores any error from the service and does not change m_bReady. It stops
+        /// the timer, which a later successful Login starts again. Use Disconnect to mark the
+        /// connector not ready.
         /// </summary>
         public void Logout()
         {
@@ -285,6 +289,7 @@ namespace PrileVex.Finance.Statement.Connector
             catch
             {
             }
+            m_TimerCheck.Stop();
         }
 
         public bool SetUserValue(int iUserID, string sField, string sValue, out string sError)

@@ -311,12 +311,17 @@ namespace PrileVex.Finance.Statement.Connector
             // reports and departments can outlast the normal timeout.
             int Timeout = svrWS.Timeout;
             svrWS.Timeout = -1;
-            string iRes = svrWS.BatchAddRepDataLock(ref AuthKey, dsRepFormat, dsDept, dt, iLockState, iUserID);
-            this.AuthKey = AuthKey;
-            // The previous timeout is restored only when the call returns; an exception from the
-            // service leaves the proxy with the infinite timeout.
-            svrWS.Timeout = Timeout;
-            return iRes;
+            try
+            {
+                string iRes = svrWS.BatchAddRepDataLock(ref AuthKey, dsRepFormat, dsDept, dt, iLockState, iUserID);
+                this.AuthKey = AuthKey;
+                return iRes;
+            }
+            finally
+            {
+                // The previous timeout is restored whether the call returns or throws.
+                svrWS.Timeout = Timeout;
+            }
         }
 
         public void removeReportDataLock(string ID, int DepartID, DateTime Date, int UserID)
@@ -480,12 +485,11 @@ namespace PrileVex.Finance.Statement.Connector
 
         public bool CheckUserPayAcctPermission(string AcctID, int iUserID)
         {
-            // The payment permission checks below read the key but do not store a changed key
-            // back, so a key rotated by these calls is not kept.
             string AuthKey = this.AuthKey;
 
             bool iRes = svrWS.CheckUserPayAcctPermission(ref AuthKey, AcctID, iUserID);
 
+            this.AuthKey = AuthKey;
             return iRes;
         }
 
@@ -495,6 +499,7 @@ namespace PrileVex.Finance.Statement.Connector
 
             bool iRes = svrWS.CheckUserPayItemPermission(ref AuthKey, CurrAcctID, iUserID, PayItemID);
 
+            this.AuthKey = AuthKey;
             return iRes;
         }
 
@@ -504,6 +509,7 @@ namespace PrileVex.Finance.Statement.Connector
 
             bool iRes = svrWS.CheckUserPayQueryPermission(ref AuthKey, CurrAcctID, iUserID, VisitDateTime);
 
+            this.AuthKey = AuthKey;
             return iRes;
         }
 
@@ -513,6 +519,7 @@ namespace PrileVex.Finance.Statement.Connector
 
             bool iRes = svrWS.CheckUserPayDeptPermission(ref AuthKey, CurrAcctID, iUserID, DeptID);
 
+            this.AuthKey = AuthKey;
             return iRes;
         }
 
