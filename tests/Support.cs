@@ -100,7 +100,7 @@ INSERT INTO T_PayPermission VALUES ('AC1', 1, 'ACCT', NULL, NULL, NULL), ('AC1',
             {
                 InProcess(); // registers the TCP channel this process calls out on
                 string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-                Start(Path.Combine(root, "003_PrileVexFinanceServer/bin/Debug/net48/PrileVex.Finance.Server.exe"), 8085);
+                Start(Path.Combine(root, "PrileVex.Finance.Server/bin/Debug/net48/PrileVex.Finance.Server.exe"), 8085);
                 Start(Path.Combine(root, "stubs/WSBroker54/bin/WSBroker54.exe"), 8086);
                 started = (TSeverCommnInfoCtrl)Activator.GetObject(typeof(TSeverCommnInfoCtrl), "tcp://localhost:8085/TSeverCommnInfoCtrl");
             }
