@@ -341,7 +341,7 @@ namespace PrileVex.Finance.Server
 
         private static DataLock NewLock(LockType lockType, string ID, int UserID, LockLevelEnum level)
         {
-            return new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(int)lockType, ID, level);
+            return new DataLock(UserID, ModuleEnum.Statement, (DataEnum)lockType, ID, level);
         }
 
         /// <summary>

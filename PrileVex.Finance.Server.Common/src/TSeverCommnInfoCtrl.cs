@@ -234,7 +234,7 @@ namespace PrileVex.Finance.Server.Common
         {
             _UserManger.RemoveLoginInfo(userID,sModuleName);
 
-            string sFilter = Convert.ToString("FUSERID=" + userID + " and FMODULE='" + sModuleName + "'");
+            string sFilter = "FUSERID=" + userID + " and FMODULE='" + sModuleName + "'";
             DeleteUserData(sFilter);
         }
         /// <summary>
@@ -269,8 +269,7 @@ namespace PrileVex.Finance.Server.Common
         /// <returns></returns>
         public bool ExistUser(ref string sessionID)
         {
-            bool b = _UserManger.ExistsUser(sessionID);
-            return b;
+            return _UserManger.ExistsUser(sessionID);
         }
         /// <summary>
         /// 是否存在相应的User在线
@@ -279,8 +278,7 @@ namespace PrileVex.Finance.Server.Common
         /// <returns></returns>
         public bool ExistUser(string sessionID)
         {
-            bool b = _UserManger.ExistsUser(sessionID);
-            return b;
+            return _UserManger.ExistsUser(sessionID);
         }
         /// <summary>
         /// 用户登录记录超时的事件
@@ -502,7 +500,7 @@ namespace PrileVex.Finance.Server.Common
         public bool AddLock(LockType lockType, string ID, int LockState, int UserID)
         {
             LockLevelEnum LockLevel = LockState == 1 ? LockLevelEnum.SingleUser : LockLevelEnum.Share;
-            DataLock Lock = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(lockType)), ID, LockLevel);
+            DataLock Lock = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)lockType, ID, LockLevel);
             int iLockSign = 0;
             return _LockManger.AddLock(Lock, out iLockSign);
         }
@@ -528,11 +526,11 @@ namespace PrileVex.Finance.Server.Common
             else if (LockState == 2)
             {
                 DataLock[] Locks = new DataLock[3];
-                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.Form)), ID, 
+                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.Form, ID, 
                                             LockLevelEnum.Share);
-                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.ColFile)), DepartID.ToString(),
+                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.ColFile, DepartID.ToString(),
                                             LockLevelEnum.Share);
-                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.View)), ID + "|" + DepartID.ToString(), 
+                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.View, ID + "|" + DepartID.ToString(), 
                                             LockLevelEnum.SingleUser);
                 int iLockSign = 0;
 
@@ -541,13 +539,13 @@ namespace PrileVex.Finance.Server.Common
             else
             {
                 DataLock[] Locks = new DataLock[4];
-                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.Form)), ID, 
+                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.Form, ID, 
                                             LockLevelEnum.Share);
-                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.ColFile)), DepartID.ToString(),
+                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.ColFile, DepartID.ToString(),
                                             LockLevelEnum.Share);
-                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.View)), ID + "|" + DepartID.ToString(),
+                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.View, ID + "|" + DepartID.ToString(),
                                             LockLevelEnum.Share);
-                Locks[3] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.borReading)), ID + "|" + DepartID.ToString() + "|" + Date.ToString("yyyyMMdd"),
+                Locks[3] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.borReading, ID + "|" + DepartID.ToString() + "|" + Date.ToString("yyyyMMdd"),
                                             LockLevel);
                 int iLockSign = 0;
 
@@ -599,7 +597,7 @@ namespace PrileVex.Finance.Server.Common
         /// <param name="UserID"></param>
         public void RemoveLock(LockType lockType, string ID, int UserID)
         {
-            DataLock Lock = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(lockType)), ID, LockLevelEnum.Share);
+            DataLock Lock = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)lockType, ID, LockLevelEnum.Share);
             _LockManger.UnLock(Lock);
         }
 
@@ -634,11 +632,11 @@ namespace PrileVex.Finance.Server.Common
             else if (Date.CompareTo(DateTime.MinValue) == 0)
             {
                 DataLock[] Locks = new DataLock[3];
-                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.Form)), ID, 
+                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.Form, ID, 
                                             LockLevelEnum.Share);
-                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.ColFile)), DepartID.ToString(), 
+                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.ColFile, DepartID.ToString(), 
                                             LockLevelEnum.Share);
-                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.View)), ID + "|" + DepartID.ToString(), 
+                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.View, ID + "|" + DepartID.ToString(), 
                                             LockLevelEnum.SingleUser);
                 _LockManger.UnLocks(Locks);
 
@@ -656,13 +654,13 @@ namespace PrileVex.Finance.Server.Common
             else
             {
                 DataLock[] Locks = new DataLock[4];
-                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.Form)), ID, 
+                Locks[0] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.Form, ID, 
                                             LockLevelEnum.Share);
-                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.ColFile)), DepartID.ToString(),
+                Locks[1] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.ColFile, DepartID.ToString(),
                                             LockLevelEnum.Share);
-                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.View)), ID + "|" + DepartID.ToString(),
+                Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.View, ID + "|" + DepartID.ToString(),
                                             LockLevelEnum.Share);
-                Locks[3] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)(Convert.ToInt32(LockType.borReading)), ID + "|" + DepartID.ToString() + "|" + Date.ToString("yyyyMMdd"),
+                Locks[3] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.borReading, ID + "|" + DepartID.ToString() + "|" + Date.ToString("yyyyMMdd"),
                                             LockLevelEnum.Share);
                 _LockManger.UnLocks(Locks);
 
@@ -768,7 +766,7 @@ namespace PrileVex.Finance.Server.Common
                         if (m_gdCountOfUsing[sFunName] > 0) 
                         {
                             m_gdCountOfUsing[sFunName]--;
-                        };
+                        }
                         break;
                 }
                 iReturn = m_gdCountOfUsing[sFunName];

@@ -134,22 +134,17 @@ namespace PrileVex.Finance.Statement.Connector
         /// </summary>
         public DataSet GetMenus(string appName, int ModuleTaskID)
         {
-            DataSet dsMenus = m_ISpringProxy.GetMenus(ref m_sSessionID, appName, ModuleTaskID);
-            
-            return dsMenus;
+            return m_ISpringProxy.GetMenus(ref m_sSessionID, appName, ModuleTaskID);
         }
 
         public DataSet GetMenus(string sFRegCompanyID, string appName, int iUserID, bool bERP)
         {
-            DataSet dsMenus = m_ISpringProxy.GetMenus(ref m_sSessionID, sFRegCompanyID, appName, iUserID,bERP);
-            return dsMenus;
+            return m_ISpringProxy.GetMenus(ref m_sSessionID, sFRegCompanyID, appName, iUserID,bERP);
         }
 
         public string GetStatementSysParam(string sRegDeptID, string sParamName)
         {
-            string paramValue = m_ISpringProxy.GetStatementSysParam(ref m_sSessionID, sRegDeptID, sParamName);
-
-            return paramValue;
+            return m_ISpringProxy.GetStatementSysParam(ref m_sSessionID, sRegDeptID, sParamName);
         }
 
         public bool SetStatementSysParam(string sRegDeptID, string sParamName, string sValue, out string sError)

@@ -131,7 +131,7 @@ namespace PrileVex.Finance.Statement.Connector
             // Login does no remote call.
             if (ready)
             {
-                string AuthKey = this.AuthKey; ;
+                string AuthKey = this.AuthKey;
                 svrWS.Logout(ref AuthKey);
                 ready = false;
                 if (checkTimer.Enabled)
