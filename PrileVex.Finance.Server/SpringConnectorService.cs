@@ -89,7 +89,7 @@ namespace PrileVex.Finance.Server
         /// <summary>
         /// 返回该单位(注册单位ID)的单位代码，供ERP调用使用；单位不存在时为空
         /// </summary>
-        public string InitYGContext(int useID, int orgID)
+        public string InitYGContext(int userID, int orgID)
         {
             DataSet ds;
             string sError;

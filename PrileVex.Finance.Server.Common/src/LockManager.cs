@@ -426,10 +426,10 @@ namespace PrileVex.Finance.Server.Common
     /// </summary>
     public sealed class ModuleLock : LockBase
     {
-        public ModuleLock(int userID, ModuleEnum moduel, LockLevelEnum lockLevel)
+        public ModuleLock(int userID, ModuleEnum module, LockLevelEnum lockLevel)
             : base(userID, lockLevel)
         {
-            this._Module = moduel;
+            this._Module = module;
         }
 
         public override string ToString()

@@ -501,8 +501,8 @@ namespace PrileVex.Finance.Server.Common
         {
             LockLevelEnum LockLevel = LockState == 1 ? LockLevelEnum.SingleUser : LockLevelEnum.Share;
             DataLock Lock = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)lockType, ID, LockLevel);
-            int iLockSign = 0;
-            return _LockManger.AddLock(Lock, out iLockSign);
+            int iLockUserID = 0;
+            return _LockManger.AddLock(Lock, out iLockUserID);
         }
 
         /// <summary>
@@ -532,9 +532,9 @@ namespace PrileVex.Finance.Server.Common
                                             LockLevelEnum.Share);
                 Locks[2] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.View, ID + "|" + DepartID.ToString(), 
                                             LockLevelEnum.SingleUser);
-                int iLockSign = 0;
+                int iLockUserID = 0;
 
-                bSuccessed = _LockManger.AddLocks(Locks, out iLockSign);
+                bSuccessed = _LockManger.AddLocks(Locks, out iLockUserID);
             }
             else
             {
@@ -547,9 +547,9 @@ namespace PrileVex.Finance.Server.Common
                                             LockLevelEnum.Share);
                 Locks[3] = new DataLock(UserID, ModuleEnum.Statement, (DataEnum)LockType.borReading, ID + "|" + DepartID.ToString() + "|" + Date.ToString("yyyyMMdd"),
                                             LockLevel);
-                int iLockSign = 0;
+                int iLockUserID = 0;
 
-                bSuccessed = _LockManger.AddLocks(Locks, out iLockSign);
+                bSuccessed = _LockManger.AddLocks(Locks, out iLockUserID);
             }
 
             if (bSuccessed)

@@ -377,10 +377,10 @@ namespace PrileVex.Finance.Statement.Connector
             throw new Exception("未实现 getOnLineUserList");
         }
 
-        public string InitYGContext(int useID, int orgID)
+        public string InitYGContext(int userID, int orgID)
         {
             // This is the only forwarded call that does not send the session key.
-            return m_ISpringProxy.InitYGContext(useID, orgID);
+            return m_ISpringProxy.InitYGContext(userID, orgID);
         }
 
         public bool GetStatementTypeData(string sFilter, out DataSet dsStatementType, out string sError)

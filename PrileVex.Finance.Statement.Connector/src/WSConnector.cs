@@ -193,20 +193,20 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.CheckUserFuncPermission(ref AuthKey, sFRegCompanyID, iPerID, iUserID, dateTime);
+            bool bRes = svrWS.CheckUserFuncPermission(ref AuthKey, sFRegCompanyID, iPerID, iUserID, dateTime);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool CheckUserTimePermission(int iUserID)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.CheckUserTimePermission(ref AuthKey, iUserID);
+            bool bRes = svrWS.CheckUserTimePermission(ref AuthKey, iUserID);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public int CheckUserRptPermission(string sFRegCompanyID, int iUserID, int iRepID, int iDepartID, int iYear)
@@ -243,60 +243,60 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.CheckUserRptSetPermission(ref AuthKey, sFRegCompanyID, iRepID, iUserID);
+            bool bRes = svrWS.CheckUserRptSetPermission(ref AuthKey, sFRegCompanyID, iRepID, iUserID);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool SetStatementSysParam(string sRegDeptID, string sParamName, string sValue, out string sError)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.SetStatementSysParam(ref AuthKey, sRegDeptID, sParamName, sValue, out sError);
+            bool bRes = svrWS.SetStatementSysParam(ref AuthKey, sRegDeptID, sParamName, sValue, out sError);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool GetStatementTypeData(out DataSet StatementTypeData, out string sErroMsg)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.GetStatementTypeData(ref AuthKey, out StatementTypeData, out sErroMsg);
+            bool bRes = svrWS.GetStatementTypeData(ref AuthKey, out StatementTypeData, out sErroMsg);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool IsRptLocked(string sFRegCompanyID, bool bIsPublicRep, int iRepID, int iDepartID, int iYear, int iMonth, int iDay, int iModule, out string sLockMsg)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.IsRptLocked(ref AuthKey, sFRegCompanyID, bIsPublicRep, iRepID, iDepartID, iYear, iMonth, iDay, iModule, out sLockMsg);
+            bool bRes = svrWS.IsRptLocked(ref AuthKey, sFRegCompanyID, bIsPublicRep, iRepID, iDepartID, iYear, iMonth, iDay, iModule, out sLockMsg);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
         
         public bool AddReportDataLock(string ID, int DepartID, DateTime Date, int LockState, int UserID)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.AddReportDataLock(ref AuthKey, ID, DepartID, Date, LockState, UserID);
+            bool bRes = svrWS.AddReportDataLock(ref AuthKey, ID, DepartID, Date, LockState, UserID);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool AddReportDataLock(string ID, int DepartID, DateTime Date, int LockState, int UserID, out int LockUserID, out int[] ShareUserIDs)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.AddReportDataLock(ref AuthKey, ID, DepartID, Date, LockState, UserID, out LockUserID, out ShareUserIDs);
+            bool bRes = svrWS.AddReportDataLock(ref AuthKey, ID, DepartID, Date, LockState, UserID, out LockUserID, out ShareUserIDs);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         /// <summary>
@@ -313,9 +313,9 @@ namespace PrileVex.Finance.Statement.Connector
             svrWS.Timeout = -1;
             try
             {
-                string iRes = svrWS.BatchAddRepDataLock(ref AuthKey, dsRepFormat, dsDept, dt, iLockState, iUserID);
+                string sRes = svrWS.BatchAddRepDataLock(ref AuthKey, dsRepFormat, dsDept, dt, iLockState, iUserID);
                 this.AuthKey = AuthKey;
-                return iRes;
+                return sRes;
             }
             finally
             {
@@ -337,10 +337,10 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            string iRes = svrWS.GetStatementSysParam(ref AuthKey, sRegDeptID, sParamName);
+            string sRes = svrWS.GetStatementSysParam(ref AuthKey, sRegDeptID, sParamName);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return sRes;
         }
 
         public int AddLog(TSystemLogInfo log, out string sError, out int iLogID)
@@ -357,10 +357,10 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.AddLock(ref AuthKey, lockType, ID, LockState, UserID);
+            bool bRes = svrWS.AddLock(ref AuthKey, lockType, ID, LockState, UserID);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public int CountOfUsing(int iFlag, string sFunName)
@@ -377,10 +377,10 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.AddLock(ref AuthKey, lockType, ID, LockState, UserID, out LockUserID, out ShareUserIDs);
+            bool bRes = svrWS.AddLock(ref AuthKey, lockType, ID, LockState, UserID, out LockUserID, out ShareUserIDs);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public void RemoveLock(LockType lockType, string ID, int UserID)
@@ -434,20 +434,20 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            string iRes = svrWS.GetSysParam(ref AuthKey, sParamName);
+            string sRes = svrWS.GetSysParam(ref AuthKey, sParamName);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return sRes;
         }
 
         public bool SetSysParam(string sParamName, string sValue, string sDescription)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.SetSysParam(ref AuthKey, sParamName, sValue, sDescription);
+            bool bRes = svrWS.SetSysParam(ref AuthKey, sParamName, sValue, sDescription);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         /// <summary>
@@ -467,60 +467,60 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.SetUserValue(ref AuthKey, iUserID, sField, sValue, out sError);
+            bool bRes = svrWS.SetUserValue(ref AuthKey, iUserID, sField, sValue, out sError);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public string GetUserValue(int iUserID, string sField, out string sError)
         {
             string AuthKey = this.AuthKey;
 
-            string iRes = svrWS.GetUserValue(ref AuthKey, iUserID, sField, out sError);
+            string sRes = svrWS.GetUserValue(ref AuthKey, iUserID, sField, out sError);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return sRes;
         }
 
         public bool CheckUserPayAcctPermission(string AcctID, int iUserID)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.CheckUserPayAcctPermission(ref AuthKey, AcctID, iUserID);
+            bool bRes = svrWS.CheckUserPayAcctPermission(ref AuthKey, AcctID, iUserID);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool CheckUserPayItemPermission(string CurrAcctID, int iUserID, string PayItemID)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.CheckUserPayItemPermission(ref AuthKey, CurrAcctID, iUserID, PayItemID);
+            bool bRes = svrWS.CheckUserPayItemPermission(ref AuthKey, CurrAcctID, iUserID, PayItemID);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool CheckUserPayQueryPermission(string CurrAcctID, int iUserID, DateTime VisitDateTime)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.CheckUserPayQueryPermission(ref AuthKey, CurrAcctID, iUserID, VisitDateTime);
+            bool bRes = svrWS.CheckUserPayQueryPermission(ref AuthKey, CurrAcctID, iUserID, VisitDateTime);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool CheckUserPayDeptPermission(string CurrAcctID, int iUserID, string DeptID)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.CheckUserPayDeptPermission(ref AuthKey, CurrAcctID, iUserID, DeptID);
+            bool bRes = svrWS.CheckUserPayDeptPermission(ref AuthKey, CurrAcctID, iUserID, DeptID);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
 
@@ -528,20 +528,20 @@ namespace PrileVex.Finance.Statement.Connector
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.GetRegCompanyData(ref AuthKey, sFilter, out dsRegDepment, out sError);
+            bool bRes = svrWS.GetRegCompanyData(ref AuthKey, sFilter, out dsRegDepment, out sError);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool GetRegCompanyDataForERP(bool bForERP, string sFilter, out DataSet dsRegDepment, out string sError)
         {
             string AuthKey = this.AuthKey;
 
-            bool iRes = svrWS.GetRegCompanyDataForERP(ref AuthKey,bForERP, sFilter, out dsRegDepment, out sError);
+            bool bRes = svrWS.GetRegCompanyDataForERP(ref AuthKey,bForERP, sFilter, out dsRegDepment, out sError);
 
             this.AuthKey = AuthKey;
-            return iRes;
+            return bRes;
         }
 
         public bool CheckUserLoginCount(int iRegCompanyID, out bool bHaveYSModule)

@@ -13,7 +13,7 @@ namespace PrileVex.Finance.Interface.Statement
         bool EnterBusinessModule(ref string sessionID, ref UserLoginInfo userLoginInfo);
         bool KeepConnection(ref string sessionID);
         void Logout(ref string sessionID, SubSysModule module);
-        string InitYGContext(int useID, int orgID);
+        string InitYGContext(int userID, int orgID);
         DataSet GetMenus(ref string sessionID, string appName, int ModuleTaskID);
         DataSet GetMenus(ref string sessionID, string sFRegCompanyID, string appName, int iUserID, bool bERP);
         int CheckUserPassword(ref string sessionID, int iUserID, string sPassword);
