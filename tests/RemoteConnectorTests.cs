@@ -12,9 +12,9 @@ using Xunit;
 namespace PrileVex.Finance.Tests
 {
     /// <summary>
-    /// The jobs only a connector to the back end has: record locks, usage counts and the ERP company list.
+    /// The calls only a connector to the back end has: record locks, usage counts and the ERP company list.
     /// </summary>
-    public abstract class RemoteConnectorJobs : ConnectorJobs
+    public abstract class RemoteConnectorTests : ConnectorTests
     {
         protected static void SetLicence(TSeverCommnInfoCtrl ctrl)
         {
@@ -85,7 +85,7 @@ namespace PrileVex.Finance.Tests
         }
     }
 
-    public class SpringConnectorTests : RemoteConnectorJobs
+    public class SpringConnectorTests : RemoteConnectorTests
     {
         protected override IConnector Connect(string sessionID)
         {
@@ -152,7 +152,7 @@ namespace PrileVex.Finance.Tests
         }
     }
 
-    public class WSConnectorTests : RemoteConnectorJobs
+    public class WSConnectorTests : RemoteConnectorTests
     {
         private const string Url = "http://localhost:8086/WSBroker54/";
 

@@ -9,7 +9,7 @@ using Xunit;
 namespace PrileVex.Finance.Tests
 {
     /// <summary>
-    /// The server's jobs through TSeverCommnInfoCtrl, as the back end program serves it.
+    /// The server's calls through TSeverCommnInfoCtrl, as the back end program serves it.
     /// </summary>
     public class ServerTests : IDisposable
     {

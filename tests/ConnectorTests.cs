@@ -8,15 +8,15 @@ using Xunit;
 namespace PrileVex.Finance.Tests
 {
     /// <summary>
-    /// The report client's jobs, run through each connector by the classes that derive from this one.
+    /// The report client's calls, run through each connector by the classes that derive from this one.
     /// Each test starts signed in as admin (user 1) on the seeded database.
     /// </summary>
-    public abstract class ConnectorJobs : IDisposable
+    public abstract class ConnectorTests : IDisposable
     {
         protected readonly IConnector c;
         protected readonly UserLoginInfo admin = TestDb.Login("admin", "secret");
 
-        protected ConnectorJobs()
+        protected ConnectorTests()
         {
             TestDb.Reset();
             c = Connect("");
@@ -185,7 +185,7 @@ namespace PrileVex.Finance.Tests
         }
     }
 
-    public class LocalConnectorTests : ConnectorJobs
+    public class LocalConnectorTests : ConnectorTests
     {
         protected override IConnector Connect(string sessionID)
         {
